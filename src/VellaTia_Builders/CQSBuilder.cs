@@ -1,0 +1,7 @@
+namespace VellaTia.Builders
+{
+    public class CQSBuilder : SolutionBuilder
+    {
+        public CQSBuilder() : base("CQS") { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VellaTia.Builders
+{
+    public class CompressorBuilder : SolutionBuilder
+    {
+        public CompressorBuilder() : base("Compressor") { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VellaTia.Builders
+{
+    public class OcvBuilder : SolutionBuilder
+    {
+        public OcvBuilder() : base("OCV") { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VellaTia.Builders
+{
+    public class SfsBuilder : SolutionBuilder
+    {
+        public SfsBuilder() : base("sfs") { }
+    }
+}

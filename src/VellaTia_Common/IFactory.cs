@@ -1,0 +1,7 @@
+namespace VellaTia.Common
+{
+    public interface IFactory<T>
+    {
+        T Find(string name);
+    }
+}
