@@ -130,7 +130,7 @@ namespace VellaTia.Controller.Tests
             using (Serve(out port, "DevMgmt/ProductStatusDyn.xml", StatusXml))
             {
                 var gate = new ManualResetEventSlim();
-                var fenreLia = Create(port, false, () => gate.Wait(20000) && false);
+                var fenreLia = Create(port, false, () => { gate.Wait(20000); return false; });
                 var progress = new ConcurrentQueue<FindSolutionProgressChangedEventArgs>();
                 fenreLia.FindSolutionDocumentsProgressChanged += (sender, e) => progress.Enqueue(e);
                 string taskId = "productLine=LJ400&serialnumber=async1&address=127.0.0.1:" + port;
@@ -167,7 +167,7 @@ namespace VellaTia.Controller.Tests
                 Assert.False(File.Exists(saved));
 
                 var gate = new ManualResetEventSlim();
-                var fenreLia = Create(port, false, () => gate.Wait(20000) && false);
+                var fenreLia = Create(port, false, () => { gate.Wait(20000); return false; });
                 var cancelled = RunAsync(fenreLia, taskId, () =>
                 {
                     fenreLia.CancelFindSolutionDocumentsAsync(taskId);
