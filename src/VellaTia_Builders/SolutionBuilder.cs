@@ -27,12 +27,13 @@ namespace VellaTia.Builders
         public IEnumerable<object> Build(ParseData<string> parseData)
         {
             var service = new WebService(new Uri(EnvironmentUri.AbsoluteUri.TrimEnd('/') + "/solutions/" + Name));
+            var serializer = new JavaScriptSerializer();
             var documents = new List<object>();
             foreach (var values in parseData.Values)
             {
                 string query = "productLine=" + Uri.EscapeDataString(ProductInstance.ProductLine)
                     + string.Concat(values.Select(v => "&" + Uri.EscapeDataString(v.Key) + "=" + Uri.EscapeDataString(v.Value)).ToArray());
-                documents.AddRange(new JavaScriptSerializer().Deserialize<List<object>>(service.GetReponse(query)));
+                documents.AddRange(serializer.Deserialize<List<object>>(service.GetReponse(query)));
             }
             return documents.Take(MaxRecordCount);
         }

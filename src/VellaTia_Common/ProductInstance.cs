@@ -1,5 +1,3 @@
-using System;
-
 namespace VellaTia.Common
 {
     /// <summary>
