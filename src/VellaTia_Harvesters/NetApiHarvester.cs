@@ -30,7 +30,10 @@ namespace VellaTia.Harvesters
             }
             catch (WebException ex)
             {
-                return ex.Status == WebExceptionStatus.ProtocolError ? null : NoAnswerText;
+                using (ex.Response)
+                {
+                    return ex.Status == WebExceptionStatus.ProtocolError ? null : NoAnswerText;
+                }
             }
         }
     }
