@@ -31,10 +31,10 @@ namespace VellaTia.Controller
         [System.ComponentModel.DefaultValue(false)]
         private bool _OptOut
         {
-            get { return _Defaultvalue; }
-            set { _Defaultvalue = value; }
+            get { return _optedOut; }
+            set { _optedOut = value; }
         }
-        private bool _Defaultvalue = true;
+        private bool _optedOut = true;
         private readonly ListDictionary _userStateToAsyncOp = new ListDictionary();
         private IFactory<IHarvester> HarvesterFactory { get; set; }
         private IFactory<IParser<string>> ParserFactory { get; set; }
@@ -605,10 +605,10 @@ namespace VellaTia.Controller
                             return sb.ToString();
                         });
 
-                        List<object> exitValueListForTheBuilder;
-                        if (foundDocuments.TryGetValue(builder.Name, out exitValueListForTheBuilder))
+                        List<object> existingValueListForTheBuilder;
+                        if (foundDocuments.TryGetValue(builder.Name, out existingValueListForTheBuilder))
                         {
-                            exitValueListForTheBuilder.AddRange(valueListForTheBuilder);
+                            existingValueListForTheBuilder.AddRange(valueListForTheBuilder);
                         }
                         else
                         {
@@ -663,15 +663,15 @@ namespace VellaTia.Controller
 
         public void SetProductInstanceOnlineStr(ref string ProductInstanceStr, enumOnlineStatus onlineSta)
         {
-            int onlineStaposi = ProductInstanceStr.IndexOf("&isOnline=");
-            if (onlineStaposi > 0)
+            int onlineStatusPosition = ProductInstanceStr.IndexOf("&isOnline=");
+            if (onlineStatusPosition > 0)
             {
-                ProductInstanceStr = ProductInstanceStr.Remove(onlineStaposi);
+                ProductInstanceStr = ProductInstanceStr.Remove(onlineStatusPosition);
             }
-            var onlineStar = "&isOnline=" + onlineSta.ToString();
-            if (!ProductInstanceStr.Contains(onlineStar))
+            var onlineStatusPart = "&isOnline=" + onlineSta.ToString();
+            if (!ProductInstanceStr.Contains(onlineStatusPart))
             {
-                ProductInstanceStr = ProductInstanceStr + onlineStar;
+                ProductInstanceStr = ProductInstanceStr + onlineStatusPart;
             }
 
             if (IXVEVO.SSF.Common.DebugLog.IsDebug)
@@ -683,7 +683,7 @@ namespace VellaTia.Controller
         {
             var pi = new ProductInstance(productInstance);
             enumOnlineStatus onlineSta = enumOnlineStatus.offline; //unknow/offline/online
-            HashSet<string> specificharvestFilesC = new HashSet<string>();
+            HashSet<string> harvestFileNames = new HashSet<string>();
             #region Add the LEDM xml file that the device need
             if (harvesterTemplate != null)
             {
@@ -699,7 +699,7 @@ namespace VellaTia.Controller
                         }
                         if (extension == "xml")
                         {
-                            specificharvestFilesC.Add(file.FileName);
+                            harvestFileNames.Add(file.FileName);
                         }
                     }
                 }
@@ -708,28 +708,28 @@ namespace VellaTia.Controller
             #region Add the LEDM xml file that supports IXVEVO SA
             foreach (var item in this.specificharvestFiles)
             {
-                specificharvestFilesC.Add(item);
+                harvestFileNames.Add(item);
             }
             #endregion
-            #region get xmlfileTemplat from string[]
-            var specificharvestFilesList = specificharvestFilesC.ToList<string>();
-            var xmlfileTemplatSub = new TemplateFile[specificharvestFilesList.Count];
-            for (var i = 0; i < specificharvestFilesList.Count; i++)
+            #region get the LEDM template files from the file names
+            var harvestFileNameList = harvestFileNames.ToList<string>();
+            var ledmTemplateFiles = new TemplateFile[harvestFileNameList.Count];
+            for (var i = 0; i < harvestFileNameList.Count; i++)
             {
-                xmlfileTemplatSub[i] = new TemplateFile();
-                xmlfileTemplatSub[i].FileName = specificharvestFilesList[i];
-                xmlfileTemplatSub[i].Source = "Ledm";
-                xmlfileTemplatSub[i].MatchType = "Xpath";
+                ledmTemplateFiles[i] = new TemplateFile();
+                ledmTemplateFiles[i].FileName = harvestFileNameList[i];
+                ledmTemplateFiles[i].Source = "Ledm";
+                ledmTemplateFiles[i].MatchType = "Xpath";
             }
             #endregion
             var ledmHarvester = new LedmHarvester();
-            var HarvesteFiles = ledmHarvester.HarvestFiles(productInstance, xmlfileTemplatSub);
+            var harvestedFiles = ledmHarvester.HarvestFiles(productInstance, ledmTemplateFiles);
             if (IXVEVO.SSF.Common.DebugLog.IsDebug)
             {
                 IXVEVO.SSF.Common.DebugLog.LogDebugMessage(string.Format("[INFO] Getting files for device: " + sn.ToUpper(), new object[0]), IXVEVO.SSF.Common.DebugLog.IndentType.AddOne);
             }
             var timeoutTimes = 0;
-            foreach (HarvestedFile hFile in HarvesteFiles)
+            foreach (HarvestedFile hFile in harvestedFiles)
             {
                 if (this.IsCancelled()) break;
                 if (hFile != null)
@@ -753,10 +753,10 @@ namespace VellaTia.Controller
 
                         try
                         {
-                            var hsFtext = hFile.Text;
-                            if (hsFtext != null)
+                            var fileText = hFile.Text;
+                            if (fileText != null)
                             {
-                                if (onlineSta != enumOnlineStatus.online && hsFtext == "HPSaHPsA LEDM TIMEOUT HPsA")
+                                if (onlineSta != enumOnlineStatus.online && fileText == "HPSaHPsA LEDM TIMEOUT HPsA")
                                 {
                                     timeoutTimes++;
                                     if (timeoutTimes < ledmWebRequestTimeoutMaxTimes)
@@ -773,7 +773,7 @@ namespace VellaTia.Controller
                                     }
 
                                 }
-                                if (hsFtext != "")
+                                if (fileText != "")
                                 {
                                     pi = new ProductInstance(productInstance);
                                     if (pi.OnlineStatus != enumOnlineStatus.online.ToString())
@@ -781,7 +781,7 @@ namespace VellaTia.Controller
                                         onlineSta = enumOnlineStatus.online;
                                         SetProductInstanceOnlineStr(ref productInstance, onlineSta);
                                     }
-                                    saveLedmXmlFilesForHPSA(hsFtext, hFile.Filename, sn);
+                                    saveLedmXmlFilesForHPSA(fileText, hFile.Filename, sn);
                                 }
                             }
 
@@ -862,18 +862,18 @@ namespace VellaTia.Controller
                 foreach (var group in builder.Files.GroupBy(f => f.Source))
                 {
                     IHarvester harvester;
-                    if (!harvesterCache.TryGetValue(@group.Key, out harvester))
+                    if (!harvesterCache.TryGetValue(group.Key, out harvester))
                     {
-                        harvester = this.HarvesterFactory.Find(@group.Key);
+                        harvester = this.HarvesterFactory.Find(group.Key);
                         if (harvester == null)
                         {
-                            IXVEVO.SSF.Common.DebugLog.LogDebugMessage(string.Format("Cannot\u00A0find\u00A0harvester\u00A0with\u00A0name\u00A0'{0}'.", @group.Key), IXVEVO.SSF.Common.DebugLog.IndentType.AddOne);
+                            IXVEVO.SSF.Common.DebugLog.LogDebugMessage(string.Format("Cannot\u00A0find\u00A0harvester\u00A0with\u00A0name\u00A0'{0}'.", group.Key), IXVEVO.SSF.Common.DebugLog.IndentType.AddOne);
                             continue;
                         }
                     }
 
-                    var templateFileEnumerator = @group.GetEnumerator();
-                    var harvestedFileEnumerator = harvester.HarvestFiles(productInstance, @group).GetEnumerator();
+                    var templateFileEnumerator = group.GetEnumerator();
+                    var harvestedFileEnumerator = harvester.HarvestFiles(productInstance, group).GetEnumerator();
                     while (true)
                     {
                         try
