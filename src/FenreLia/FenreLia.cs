@@ -82,7 +82,7 @@ namespace VellaTia.Controller
             IHarvesterTemplateService harvesterTemplateService,
             bool OptOut,
             bool justDownloadLedm,
-            Func<Boolean> getCancelFlag)
+            Func<bool> getCancelFlag)
             : this(
                 environmentUri,
                 services,
@@ -206,7 +206,7 @@ namespace VellaTia.Controller
         {
             if (IXVEVO.SSF.Common.DebugLog.IsDebug)
             {
-                IXVEVO.SSF.Common.DebugLog.LogWithProductInfo(System.Reflection.Assembly.GetEntryAssembly().GetName().Name, System.Reflection.Assembly.GetExecutingAssembly().GetName().Name, System.Windows.Forms.Application.ProductVersion.ToString(), true);
+                IXVEVO.SSF.Common.DebugLog.LogWithProductInfo(Assembly.GetEntryAssembly().GetName().Name, Assembly.GetExecutingAssembly().GetName().Name, System.Windows.Forms.Application.ProductVersion, true);
             }
         }
 
@@ -420,8 +420,7 @@ namespace VellaTia.Controller
                     {
                         var snpattern = @"serialnumber=(.*?)(?=$|&)(.|$)";
                         productInstance = System.Text.RegularExpressions.Regex.Replace(productInstance, snpattern, "");
-                        char lastchar = '&';
-                        if (productInstance[productInstance.Length - 1] == lastchar)
+                        if (productInstance[productInstance.Length - 1] == '&')
                         {
                             productInstance = productInstance.Remove(productInstance.Length - 1);
                         }
@@ -580,11 +579,9 @@ namespace VellaTia.Controller
 
                     var maxBuilder = parsedFiles.Count;
                     var index = 0;
-                    #region Original
                     foreach (var kp in parsedFiles)
                     {
                         if (this.IsCancelled()) return foundDocuments;
-                        var tempBuilderId = kp;
                         index++;
                         var builder = BuilderFactory.Find(kp.Key.Service);
                         builder.EnvironmentUri = EnvironmentUri;
@@ -596,7 +593,7 @@ namespace VellaTia.Controller
                         Utilities.DebugExpensive(() =>
                         {
                             StringBuilder sb = new StringBuilder();
-                            sb.AppendFormat("Output for builder {0}-{1}:\r\n", tempBuilderId.Key.Service, tempBuilderId.Key.Description);
+                            sb.AppendFormat("Output for builder {0}-{1}:\r\n", kp.Key.Service, kp.Key.Description);
 
                             foreach (var value in valueListForTheBuilder)
                             {
@@ -619,7 +616,6 @@ namespace VellaTia.Controller
 
                         PostSolutionProgress(percent, "Finding solutions ...", foundDocuments, asyncOp);
                     }
-                    #endregion
 
                     PostSolutionProgress(98, "Finished getting solutions.", foundDocuments, asyncOp);
                     runCount++;
@@ -657,7 +653,7 @@ namespace VellaTia.Controller
             IXVEVO.SSF.Common.DebugLog.LogDebugMessage(string.Format("{0}%: {1}", percent, message), IXVEVO.SSF.Common.DebugLog.IndentType.AddOne);
             FindSolutionProgressChangedEventArgs args = new FindSolutionProgressChangedEventArgs(percent, message, foundDocuments, op.UserSuppliedState);
             op.Post(_onFindSolutionDocumentsProgressReportCallback, args);
-            System.Threading.Thread.Sleep(1); // Make the bar appear to move slowly ...
+            Thread.Sleep(1); // Make the bar appear to move slowly ...
         }
 
 
@@ -668,7 +664,7 @@ namespace VellaTia.Controller
             {
                 ProductInstanceStr = ProductInstanceStr.Remove(onlineStatusPosition);
             }
-            var onlineStatusPart = "&isOnline=" + onlineSta.ToString();
+            var onlineStatusPart = "&isOnline=" + onlineSta;
             if (!ProductInstanceStr.Contains(onlineStatusPart))
             {
                 ProductInstanceStr = ProductInstanceStr + onlineStatusPart;
@@ -712,7 +708,7 @@ namespace VellaTia.Controller
             }
             #endregion
             #region get the LEDM template files from the file names
-            var harvestFileNameList = harvestFileNames.ToList<string>();
+            var harvestFileNameList = harvestFileNames.ToList();
             var ledmTemplateFiles = new TemplateFile[harvestFileNameList.Count];
             for (var i = 0; i < harvestFileNameList.Count; i++)
             {
@@ -726,7 +722,7 @@ namespace VellaTia.Controller
             var harvestedFiles = ledmHarvester.HarvestFiles(productInstance, ledmTemplateFiles);
             if (IXVEVO.SSF.Common.DebugLog.IsDebug)
             {
-                IXVEVO.SSF.Common.DebugLog.LogDebugMessage(string.Format("[INFO] Getting files for device: " + sn.ToUpper(), new object[0]), IXVEVO.SSF.Common.DebugLog.IndentType.AddOne);
+                IXVEVO.SSF.Common.DebugLog.LogDebugMessage("[INFO] Getting files for device: " + sn.ToUpper(), IXVEVO.SSF.Common.DebugLog.IndentType.AddOne);
             }
             var timeoutTimes = 0;
             foreach (HarvestedFile hFile in harvestedFiles)
@@ -756,7 +752,7 @@ namespace VellaTia.Controller
                             var fileText = hFile.Text;
                             if (fileText != null)
                             {
-                                if (onlineSta != enumOnlineStatus.online && fileText == "HPSaHPsA LEDM TIMEOUT HPsA")
+                                if (onlineSta != enumOnlineStatus.online && fileText == LedmHarvester.TimeoutText)
                                 {
                                     timeoutTimes++;
                                     if (timeoutTimes < ledmWebRequestTimeoutMaxTimes)
